@@ -1308,7 +1308,8 @@ namespace FundeAtributo
                 if (arma == null || arma.m_shared == null) return;
                 if (arma.m_shared.m_attackStatusEffect != null) return;
                 Bonus b = LerGravado(arma);
-                StatusEffect efeito = AcharEfeito(b.ataque);
+                // Only the first stored name is tried, as for the perfect-block effect.
+                StatusEffect efeito = b.ataque == null ? null : AcharEfeito(b.ataque.Split(',')[0]);
                 if (efeito == null) return;
                 item = arma;
                 anterior = arma.m_shared.m_attackStatusEffect;
