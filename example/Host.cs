@@ -26,14 +26,7 @@ namespace Example
             {
                 if (tipo.GetCustomAttribute<BepInPlugin>() == null) continue;
                 MethodInfo adicionar = typeof(GameObject).GetMethod("AddComponent").MakeGenericMethod(tipo);
-                try
-                {
-                    adicionar.Invoke(host.plugins, null);
-                }
-                catch (TargetInvocationException e)
-                {
-                    throw e.InnerException;
-                }
+                adicionar.Invoke(host.plugins, BindingFlags.DoNotWrapExceptions, null, null, null);
             }
             host.menu = new GameObject("Menu");
             host.menu.AddComponent<Menu>();
