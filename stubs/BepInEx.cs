@@ -82,8 +82,9 @@ namespace BepInEx.Configuration
         /// </summary>
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription)
         {
+            string chave = section + "." + key;
             object ja;
-            if (entradas.TryGetValue(section + "." + key, out ja)) return (ConfigEntry<T>)ja;
+            if (entradas.TryGetValue(chave, out ja)) return (ConfigEntry<T>)ja;
             List<string> linhas = File.Exists(caminho) ? new List<string>(File.ReadAllLines(caminho)) : new List<string>();
             T valor = defaultValue;
             string secao = null;
@@ -119,7 +120,7 @@ namespace BepInEx.Configuration
             }
             if (configDescription.AcceptableValues != null) valor = (T)configDescription.AcceptableValues.Clamp(valor);
             ConfigEntry<T> entrada = new ConfigEntry<T>(valor);
-            entradas[section + "." + key] = entrada;
+            entradas[chave] = entrada;
             return entrada;
         }
     }

@@ -84,16 +84,15 @@ namespace UnityEngine
 
     public class Texture2D : Texture
     {
-        private readonly Color[,] pixels;
-
         public Texture2D(int width, int height)
         {
-            pixels = new Color[width, height];
         }
 
+        /// <summary>
+        /// The stand-in renderer draws no pixels, so none are kept.
+        /// </summary>
         public void SetPixel(int x, int y, Color color)
         {
-            pixels[x, y] = color;
         }
 
         public void Apply()
