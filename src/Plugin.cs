@@ -1249,7 +1249,7 @@ namespace FundeAtributo
         {
             private static void Postfix(Humanoid __instance)
             {
-                if (Plugin.Inst == null || __instance != Player.m_localPlayer) return;
+                if (Plugin.Inst == null || !Plugin.Inst.Ligado.Value || __instance != Player.m_localPlayer) return;
                 Plugin.ManterEfeitos(Player.m_localPlayer);
             }
         }
