@@ -52,14 +52,14 @@ namespace FundeAtributo
             public string Texto()
             {
                 string a = "";
-                if (espirito > 0.1f) a = Somar(a, "spirit " + (((int)espirito)).ToString());
-                if (fogo > 0.1f) a = Somar(a, "fire " + (((int)fogo)).ToString());
-                if (gelo > 0.1f) a = Somar(a, "frost " + (((int)gelo)).ToString());
-                if (raio > 0.1f) a = Somar(a, "lightning " + (((int)raio)).ToString());
-                if (veneno > 0.1f) a = Somar(a, "poison " + (((int)veneno)).ToString());
-                if (bloqueio > 0.1f) a = Somar(a, "block " + (((int)bloqueio)).ToString());
+                if (espirito > 0.1f) a = Somar(a, "spirit " + ((int)espirito).ToString());
+                if (fogo > 0.1f) a = Somar(a, "fire " + ((int)fogo).ToString());
+                if (gelo > 0.1f) a = Somar(a, "frost " + ((int)gelo).ToString());
+                if (raio > 0.1f) a = Somar(a, "lightning " + ((int)raio).ToString());
+                if (veneno > 0.1f) a = Somar(a, "poison " + ((int)veneno).ToString());
+                if (bloqueio > 0.1f) a = Somar(a, "block " + ((int)bloqueio).ToString());
                 if (aparar > 1.05f) a = Somar(a, "parry");
-                if (adrenalina > 0.1f) a = Somar(a, "parry adrenaline " + (((int)adrenalina)).ToString());
+                if (adrenalina > 0.1f) a = Somar(a, "parry adrenaline " + ((int)adrenalina).ToString());
                 if (resistencias != null && resistencias != "")
                     a = Somar(a, Plugin.NomeRes(resistencias));
                 if (equipar != null && equipar != "")
