@@ -459,9 +459,9 @@ namespace FundeAtributo
             string resultado = a;
             string lado = b == null ? "" : b;
             string[] pares = lado.Split(',');
-            foreach (string pp in pares)
+            foreach (string entrada in pares)
             {
-                string[] p = pp.Split('=');
+                string[] p = entrada.Split('=');
                 if (p.Length != 2 || p[0] == "") continue;
                 try
                 {
@@ -723,10 +723,10 @@ namespace FundeAtributo
         {
             if (efeito == null) return "";
             string noJogo = efeito.m_name == null ? "" : efeito.m_name;
-            string atualizado = efeito.name == null ? "" : efeito.name;
-            if (noJogo != "" && atualizado != "" && noJogo != atualizado) return noJogo + "," + atualizado;
+            string doObjeto = efeito.name == null ? "" : efeito.name;
+            if (noJogo != "" && doObjeto != "" && noJogo != doObjeto) return noJogo + "," + doObjeto;
             if (noJogo != "") return noJogo;
-            return atualizado;
+            return doObjeto;
         }
 
         private static string JuntarNomes(string a, string b)
@@ -1124,9 +1124,9 @@ namespace FundeAtributo
                     item.m_shared.m_damageModifiers = new List<HitData.DamageModPair>();
                 int cont = 0;
                 string[] itens = res.Split(',');
-                foreach (string item2 in itens)
+                foreach (string entrada in itens)
                 {
-                    string[] par = item2.Split('=');
+                    string[] par = entrada.Split('=');
                     if (par.Length != 2) continue;
                     try
                     {
