@@ -457,8 +457,7 @@ namespace FundeAtributo
         private static string MesclarRes(string a, string b)
         {
             string resultado = a;
-            string lado = b == null ? "" : b;
-            string[] pares = lado.Split(',');
+            string[] pares = (b == null ? "" : b).Split(',');
             foreach (string entrada in pares)
             {
                 string[] p = entrada.Split('=');
@@ -1092,10 +1091,8 @@ namespace FundeAtributo
                 if (b.adrenalina > adrenalinaAntes) { item.m_shared.m_perfectBlockAdrenaline = b.adrenalina; mexeu = true; }
                 if (efeitoAntes == null && b.parada != null && b.parada != "")
                 {
-                    string[] itens = b.parada.Split(',');
                     // Only the first stored name is tried as the perfect-block effect.
-                    string unico = itens[0];
-                    StatusEffect efeitoNovo = Plugin.AcharEfeito(unico);
+                    StatusEffect efeitoNovo = Plugin.AcharEfeito(b.parada.Split(',')[0]);
                     if (efeitoNovo != null)
                     {
                         item.m_shared.m_perfectBlockStatusEffect = efeitoNovo;
